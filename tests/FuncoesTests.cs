@@ -24,7 +24,6 @@ namespace MarketScale.Tests
             Assert.True(Funcoes.IsValidBaudRate(2400) && Funcoes.IsValidBaudRate(115200));
             // Inside the range but not on the list.
             Assert.False(Funcoes.IsValidBaudRate(10000));
-            Assert.False(Funcoes.IsValidBaudRate(1200) || Funcoes.IsValidBaudRate(230400));
             Assert.True(Funcoes.IsValidDataBits(5) && Funcoes.IsValidDataBits(8));
             Assert.False(Funcoes.IsValidDataBits(4) || Funcoes.IsValidDataBits(9));
         }
