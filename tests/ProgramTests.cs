@@ -20,7 +20,7 @@ namespace MarketScale.Tests
         [Fact]
         public void MenosDeCincoArgumentosMostraOUso()
         {
-            using var programa = new Processo("dotnet", "MarketScale.dll 1 9600 N 8");
+            using var programa = MarketScale("1 9600 N 8");
             Assert.True(programa.Terminou());
             Assert.Contains("MarketScale.exe Porta Velocidade Paridade DataBits StopBits", programa.Saida);
             Assert.DoesNotContain("E:", programa.Saida);
@@ -32,7 +32,7 @@ namespace MarketScale.Tests
             foreach (var (argumentos, erro) in new[] {
                 ("0 9600 N 8 1", "E:Porta serial"), ("1 1200 N 8 1", "E:Velocidade"), ("1 9600 N 9 1", "E:DataBits") })
             {
-                using var programa = new Processo("dotnet", "MarketScale.dll " + argumentos);
+                using var programa = MarketScale(argumentos);
                 Assert.True(programa.Terminou());
                 Assert.Contains(erro, programa.Saida);
             }
@@ -42,7 +42,7 @@ namespace MarketScale.Tests
         public void PesagemMostraLeituraComHoraEGuardaSoAUltima()
         {
             using var balanca = Balanca("", "1.25");
-            using var programa = new Processo("dotnet", "MarketScale.dll 1 9600 N 8 1");
+            using var programa = MarketScale();
             programa.Esperar(s => Regex.IsMatch(s, @"^1\.25 {8}\d\d:\d\d:\d\d$", RegexOptions.Multiline));
             balanca.Escrever("2");
             programa.Esperar(s => Regex.Matches(s, @"^2\.00 ", RegexOptions.Multiline).Count >= 2);
@@ -60,7 +60,7 @@ namespace MarketScale.Tests
         {
             File.WriteAllText(Fim, "");
             using var balanca = Balanca("", "1");
-            using var programa = new Processo("dotnet", "MarketScale.dll 1 9600 N 8 1");
+            using var programa = MarketScale();
             programa.Esperar(s => Regex.Matches(s, @"^1\.00 ", RegexOptions.Multiline).Count >= 2);
             File.WriteAllText(Fim, "");
             programa.Esperar(s => s.Contains("Comando finalizar processado."));
@@ -72,9 +72,9 @@ namespace MarketScale.Tests
         public void SegundaCopiaERecusada()
         {
             using var balanca = Balanca("", "1");
-            using var programa = new Processo("dotnet", "MarketScale.dll 1 9600 N 8 1");
+            using var programa = MarketScale();
             programa.Esperar(s => s.Contains("1.00 "));
-            using var segunda = new Processo("dotnet", "MarketScale.dll 1 9600 N 8 1");
+            using var segunda = MarketScale();
             Assert.True(segunda.Terminou());
             Assert.Contains("Ja existe outra instancia do programa em execucao.", segunda.Saida);
         }
@@ -83,7 +83,7 @@ namespace MarketScale.Tests
         public void PortaSemDispositivoMostraErro()
         {
             File.WriteAllText(Log, "antigo");
-            using var programa = new Processo("dotnet", "MarketScale.dll 9 9600 N 8 1");
+            using var programa = MarketScale("9 9600 N 8 1");
             Assert.True(programa.Terminou());
             Assert.Contains("E:", programa.Saida);
             Assert.False(File.Exists(Log));
@@ -92,13 +92,16 @@ namespace MarketScale.Tests
         static void PesarEZerar(string codigosBalanca, string codigosPrograma)
         {
             using var balanca = Balanca(codigosBalanca, "3");
-            using var programa = new Processo("dotnet", "MarketScale.dll 1 9600 N 8 1" + codigosPrograma);
+            using var programa = MarketScale("1 9600 N 8 1" + codigosPrograma);
             programa.Esperar(s => s.Contains("3.00 "));
             File.WriteAllText(Zerar, "");
             programa.Esperar(s => s.Contains("Comando zerar processado."));
             Assert.False(File.Exists(Zerar));
             programa.Esperar(s => s[s.IndexOf("Comando zerar processado.")..].Contains("0.00 "));
         }
+
+        static Processo MarketScale(string argumentos = "1 9600 N 8 1") =>
+            new("dotnet", "MarketScale.dll " + argumentos);
 
         static Processo Balanca(string codigos, string carga)
         {
